@@ -64,6 +64,16 @@ namespace MiveNo.Data.Access.Base.Filtering
             return this;
         }
 
+        /// <summary>
+        /// Matches the relation from T to TOut, whatever the filter strategy.
+        /// </summary>
+        public IBaseFilterableQueryBuilder<T, TResult, TConfiguration> MatchDependency<TOut>()
+        {
+            BuildBasicQuery<T, TOut>(RelationshipDirection.Outgoing, RelationFilterType.MatchFilter);
+
+            return this;
+        }
+
         public IBaseFilterableQueryBuilder<T, TResult, TConfiguration> ApplyFilter<T1>(
             Expression<Func<T1, bool>> expression)
         {

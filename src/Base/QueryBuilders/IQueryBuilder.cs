@@ -32,4 +32,13 @@ namespace MiveNo.Data.Access.Base.QueryBuilders
         /// </summary>
         ICypherFluentQuery<TResult> Build();
     }
+
+    /// <summary>
+    /// A builder for queries over T whose results are TResult.
+    /// </summary>
+    public interface IQueryBuilder<T, TResult, TConfiguration> : IBaseQueryBuilder<T, TConfiguration>,
+        IQueryBuilderResult<TResult>
+        where TConfiguration : IConfiguration
+    {
+    }
 }

@@ -5,7 +5,6 @@ using MiveNo.Data.Access.Base.QueryBuilders;
 using System.Collections.Generic;
 using System.Linq;
 using MiveNo.Data.Access.Base.Filtering.Region;
-using MiveNo.Data.Access.Base.Paging;
 using Serilog;
 using MiveNo.Common;
 using System;

@@ -16,9 +16,7 @@ namespace MiveNo.Data.Access.Base.Repositories
         {
             var query = Builder.CallApocMonitorKernel();
             Log.Logger.Debug(query.Query.DebugQueryText);
-            // The returned task is not awaited, so the method returns before the call completes
-            // and its failures are not seen here.
-            query.ExecuteWithoutResultsAsync();
+            query.ExecuteWithoutResultsAsync().Wait();
         }
     }
 }

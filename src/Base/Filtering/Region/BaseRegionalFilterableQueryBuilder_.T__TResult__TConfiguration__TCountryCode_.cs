@@ -45,14 +45,7 @@ namespace MiveNo.Data.Access.Base.Filtering.Region
 
         public IBaseRegionalFilterableQueryBuilder<T, TResult, TConfiguration> FilterByCountryCode()
         {
-            var regionToImpersonate = Configuration.RegionToImpersonate;
-
-            // A mapping for T overrides the configured region, deriving it from
-            // Configuration.Region instead.
-            if (_impersonations != null && _impersonations.TryGetValue(typeof(T), out var impersonation))
-            {
-                regionToImpersonate = impersonation(Configuration.Region);
-            }
+            var regionToImpersonate = GetRegionToImpersonate();
 
             // With an empty region no country filter is added and all countries are returned.
             if (!string.IsNullOrEmpty(regionToImpersonate))
@@ -67,6 +60,44 @@ namespace MiveNo.Data.Access.Base.Filtering.Region
             }
 
             return this;
+        }
+
+        public IBaseRegionalFilterableQueryBuilder<T, TResult, TConfiguration> FilterByRegionInheritance()
+        {
+            var regionToImpersonate = GetRegionToImpersonate();
+
+            if (RegionInheritance == null || string.IsNullOrEmpty(regionToImpersonate))
+            {
+                return FilterByCountryCode();
+            }
+
+            // The region and the regions it depends on; the virtual region has no country.
+            var countries = RegionInheritance.GetDependencies(regionToImpersonate)
+                .Prepend(regionToImpersonate)
+                .Where(region => region != IRegionInheritance.VirtualRegion)
+                .Select(Names.ToCountryCode)
+                .Distinct()
+                .ToList();
+
+            FilterByDependency<TCountryCode, T>(
+                countryCode => countries.Contains(countryCode.name),
+                "countryCode");
+
+            return this;
+        }
+
+        private string GetRegionToImpersonate()
+        {
+            var regionToImpersonate = Configuration.RegionToImpersonate;
+
+            // A mapping for T overrides the configured region, deriving it from
+            // Configuration.Region instead.
+            if (_impersonations != null && _impersonations.TryGetValue(typeof(T), out var impersonation))
+            {
+                regionToImpersonate = impersonation(Configuration.Region);
+            }
+
+            return regionToImpersonate;
         }
 
         /// <summary>
