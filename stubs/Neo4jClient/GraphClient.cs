@@ -67,10 +67,12 @@ namespace Neo4jClient
 
         internal Task<List<object>> RunAsync(CypherQuery query)
         {
-            var graph = _graph ?? throw new InvalidOperationException(
-                "The graph client is not connected to the server; call ConnectAsync first.");
-
-            return Task.Run(() => new CypherRunner(graph, query.QueryParameters).Run(query.QueryText));
+            // As with a server, a failure shows in the task, not in the call.
+            return Task.Run(() => new CypherRunner(
+                    _graph ?? throw new InvalidOperationException(
+                        "The graph client is not connected to the server; call ConnectAsync first."),
+                    query.QueryParameters)
+                .Run(query.QueryText));
         }
 
         internal async Task<IEnumerable<TResult>> ResultsAsync<TResult>(CypherQuery query)
