@@ -109,7 +109,7 @@ namespace Neo4jClient
         private List<Row> Call(List<Row> rows)
         {
             var start = Peek().Start;
-            while (Peek().Text != "(")
+            while (Peek().Text != "(" && Peek().Kind != "end")
             {
                 Next();
             }
@@ -383,7 +383,12 @@ namespace Neo4jClient
             while (AcceptKeyword("OR"))
             {
                 var (l, r) = (left, ParseAnd());
-                left = row => l(row) is true || r(row) is true ? true : l(row) is null || r(row) is null ? null : false;
+                left = row => (l(row), r(row)) switch
+                {
+                    (true, _) or (_, true) => true,
+                    (null, _) or (_, null) => null,
+                    _ => false
+                };
             }
 
             return left;
@@ -395,7 +400,12 @@ namespace Neo4jClient
             while (AcceptKeyword("AND"))
             {
                 var (l, r) = (left, ParseNot());
-                left = row => l(row) is false || r(row) is false ? false : l(row) is null || r(row) is null ? null : true;
+                left = row => (l(row), r(row)) switch
+                {
+                    (false, _) or (_, false) => false,
+                    (null, _) or (_, null) => null,
+                    _ => true
+                };
             }
 
             return left;
@@ -744,11 +754,6 @@ namespace Neo4jClient
                     tokens.Add(c == '$'
                         ? new Token("parameter", word, word[1..], start, i)
                         : new Token("identifier", word, word, start, i));
-                }
-                else if (c == '`')
-                {
-                    i = text.IndexOf('`', i + 1) + 1;
-                    tokens.Add(new Token("identifier", text[(start + 1)..(i - 1)], null, start, i));
                 }
                 else if (char.IsDigit(c))
                 {
