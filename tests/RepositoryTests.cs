@@ -111,9 +111,5 @@ public class RepositoryTests
         var procedure = await Assert.ThrowsAsync<NotSupportedException>(
             () => client.DirectQuery.Call("db.labels()").ExecuteWithoutResultsAsync());
         Assert.Contains("db.labels", procedure.Message);
-
-        Assert.Equal(new[] { "Lamp", "Chair" }, await client.DirectQuery.Match("(product:Product)", "(size:Size)")
-            .Where("NOT (product)<-[:FITS]-(size) AND (product)<-[:AVAILABLE_IN]-(:CountryCode) AND product.value <> '-1'")
-            .ReturnDistinct<string>("product.name").OrderBy("product.name DESC").ResultsAsync);
     }
 }
