@@ -377,34 +377,27 @@ namespace Neo4jClient
             return new NodePattern(variable, labels.ToArray());
         }
 
-        private Func<Row, object> ParseOr()
-        {
-            var left = ParseAnd();
-            while (AcceptKeyword("OR"))
-            {
-                var (l, r) = (left, ParseAnd());
-                left = row => (l(row), r(row)) switch
-                {
-                    (true, _) or (_, true) => true,
-                    (null, _) or (_, null) => null,
-                    _ => false
-                };
-            }
+        private Func<Row, object> ParseOr() => ParseLogical("OR", ParseAnd, true);
 
-            return left;
-        }
+        private Func<Row, object> ParseAnd() => ParseLogical("AND", ParseNot, false);
 
-        private Func<Row, object> ParseAnd()
+        /// <summary>
+        /// Operands joined by OR, which one true decides, or by AND, which one false decides; else
+        /// a null operand gives null.
+        /// </summary>
+        private Func<Row, object> ParseLogical(string keyword, Func<Func<Row, object>> parseOperand, bool decisive)
         {
-            var left = ParseNot();
-            while (AcceptKeyword("AND"))
+            var left = parseOperand();
+            while (AcceptKeyword(keyword))
             {
-                var (l, r) = (left, ParseNot());
-                left = row => (l(row), r(row)) switch
+                var (l, r) = (left, parseOperand());
+                left = row =>
                 {
-                    (false, _) or (_, false) => false,
-                    (null, _) or (_, null) => null,
-                    _ => true
+                    var (first, second) = (l(row), r(row));
+
+                    return Equals(first, decisive) || Equals(second, decisive) ? decisive
+                        : first == null || second == null ? null
+                        : !decisive;
                 };
             }
 
