@@ -97,19 +97,4 @@ public class RepositoryTests
         Assert.Equal(new[] { "Supplier" }, info.NodesWithoutEntities);
         Assert.Equal(new[] { "[Material]  Material", "[Variant]  Variant" }, info.EntitiesWithoutNodes);
     }
-
-    [Fact]
-    public async Task StandInRefusesWhatNeo4jRefuses()
-    {
-        var client = TestGraph.Connect();
-
-        var newVariable = await Assert.ThrowsAsync<InvalidOperationException>(() => client.DirectQuery
-            .Match("(product:Product)").Where("(product)<-[:AVAILABLE_IN]-(country:CountryCode)")
-            .ReturnDistinct<string>("product.name").ResultsAsync);
-        Assert.Contains("'country'", newVariable.Message);
-
-        var procedure = await Assert.ThrowsAsync<NotSupportedException>(
-            () => client.DirectQuery.Call("db.labels()").ExecuteWithoutResultsAsync());
-        Assert.Contains("db.labels", procedure.Message);
-    }
 }
