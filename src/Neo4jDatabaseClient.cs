@@ -71,7 +71,7 @@ public class Neo4jDatabaseClient : IDatabaseClient, IDisposable
         {
             // Logs and rethrows the original exception so callers still see the connection
             // failure.
-            Log.Logger.Error("Couldn't connect to Neo4j database", e);
+            Log.Logger.Error(e, "Couldn't connect to Neo4j database");
 
             throw;
         }

@@ -133,7 +133,7 @@ namespace MiveNo.Data.Access.Tests
             var options = new Options(new Services());
 
             Assert.NotNull(options.Get<IProductOptionsRepository>());
-            Assert.Throws<KeyNotFoundException>(() => options.Get<IColourOptionsRepository>());
+            Assert.Null(options.Get<IColourOptionsRepository>());
         }
 
         [Fact]

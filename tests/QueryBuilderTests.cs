@@ -72,7 +72,13 @@ public class QueryBuilderTests
         builder.ChangeFilterStrategy(RelationFilterType.MatchFilter).FilterByDependency<Material>(true);
 
         Assert.Contains("MATCH (product:Product)-[:MADE_OF]->(material:Material)" + NewLine +
-                        "WHERE (material.type = 'colour' AND material.value = 'de-DE')", builder.Build().Query.QueryText);
+                        "WHERE (material.type = $materialType AND material.value = $materialValue)", builder.Build().Query.QueryText);
+        Assert.Equal(new object[] { "colour", "de-DE" }, builder.Build().Query.QueryParameters.Values);
+
+        var whereStrategy = CreateBuilder("DE");
+        whereStrategy.ApplyFilter<Product>(product => product.sortOrder > 0).FilterByDependency<Material>(true);
+        Assert.Contains("AND (material.type = $materialType AND material.value = $materialValue)" + NewLine + "RETURN",
+            whereStrategy.Build().Query.QueryText);
 
         var withoutContext = CreateBuilder("DE");
         withoutContext.ChangeFilterStrategy(RelationFilterType.MatchFilter).FilterByDependency<Material>();

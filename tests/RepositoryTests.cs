@@ -73,6 +73,14 @@ public class RepositoryTests
 
         Assert.Equal(new[] { "lamp" }, await repository.GetAllAsync(Region("AT", 1)).Values());
         Assert.Equal(entries + 1, cache.Count);
+
+        // Another instance that reads Region too adds a getter set; a dictionary already read stays as it was.
+        var read = cache.Get<MethodInfoDictionary>("D#" + nameof(ProductProxyRepository));
+        var impersonating = new ProductProxyRepository(
+            new ProductBuilder(TestGraph.Connect(), new() { [typeof(Product)] = region => region }), cache);
+        Assert.Equal(new[] { "lamp" }, await impersonating.GetAllAsync(new TestConfiguration { Region = "de-AT", RegionToImpersonate = "FR" }).Values());
+        Assert.Single(read);
+        Assert.Equal(2, cache.Get<MethodInfoDictionary>("D#" + nameof(ProductProxyRepository)).Count);
     }
 
     [Fact]

@@ -36,6 +36,8 @@ namespace Neo4jClient.Cypher
 
         ICypherFluentQuery With(string text);
 
+        ICypherFluentQuery WithParam(string key, object value);
+
         ICypherFluentQuery Call(string text);
 
         ICypherFluentQuery<TResult> ReturnDistinct<TResult>(string identity);
@@ -111,6 +113,12 @@ namespace Neo4jClient.Cypher
         public ICypherFluentQuery AndWhere<T1>(Expression<Func<T1, bool>> expression) => Add("AND", expression);
 
         public ICypherFluentQuery With(string text) => Add("WITH " + text);
+
+        /// <summary>
+        /// Throws ArgumentException when the query has a parameter of that name already.
+        /// </summary>
+        public ICypherFluentQuery WithParam(string key, object value) =>
+            new CypherFluentQuery(Client, Clauses, new Dictionary<string, object>(Parameters) { { key, value } });
 
         public ICypherFluentQuery Call(string text) => Add("CALL " + text);
 

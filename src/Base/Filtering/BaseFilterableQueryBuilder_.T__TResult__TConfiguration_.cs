@@ -143,7 +143,8 @@ namespace MiveNo.Data.Access.Base.Filtering
 
             if (includeNodeContextFiltering)
             {
-                NodeContextImplementationFilter<TOut>(false);
+                // The where strategy has a WHERE open already; the match strategy starts one.
+                NodeContextImplementationFilter<TOut>(_filterStrategy == RelationFilterType.WhereFilter);
             }
 
             return this;
@@ -224,14 +225,15 @@ namespace MiveNo.Data.Access.Base.Filtering
             var node = (INodeContextImplementation<TConfiguration>)Activator.CreateInstance<TNode>();
             var nodeName = typeof(TNode).Name.ToCamelCase();
 
-            // Both values are put into the query text inside single quotes, so a value containing
-            // a quote changes the query.
-            var condition = $"({nodeName}.type = '{node.OperatingTypeName}' " +
-                            $"AND {nodeName}.value = '{node.GenerateValue(Configuration)}')";
+            // Both values are passed as parameters named after the node.
+            var condition = $"({nodeName}.type = ${nodeName}Type " +
+                            $"AND {nodeName}.value = ${nodeName}Value)";
 
-            Query = isAdditionalCondition
+            Query = (isAdditionalCondition
                 ? Query.AndWhere(condition)
-                : Query.Where(condition);
+                : Query.Where(condition))
+                .WithParam(nodeName + "Type", node.OperatingTypeName)
+                .WithParam(nodeName + "Value", node.GenerateValue(Configuration));
         }
 
         public IBaseFilterableQueryBuilder<T, TResult, TConfiguration> FilterByIndicator<TIndicator>()

@@ -26,10 +26,9 @@ namespace MiveNo.Data.Access.Base.GroupRepositories
         {
             if (!_repositories.TryGetValue(typeof(T), out var result))
             {
-                // Only the interfaces resolved at construction are available; a concrete type used
-                // as T is never found.
-                throw new KeyNotFoundException(
-                    $"Repository of type {typeof(T).Name} was not found in {GetType().Name}");
+                // Only the interfaces resolved at construction are available; for any other type,
+                // a concrete type used as T included, the result is null.
+                return default;
             }
 
             return (T)result;

@@ -239,9 +239,13 @@ namespace MiveNo.Data.Access.Base.Repositories
         {
             var cacheOptionsKey = GetMethodInfoSetKey(miSet, configuration);
 
-            if (miDictionary == null)
+            // A new dictionary is stored each time, so readers outside the lock never see one
+            // change while they enumerate it.
+            var previous = miDictionary;
+            miDictionary = new MethodInfoDictionary { RepositoryType = GetType() };
+            foreach (var entry in previous ?? new MethodInfoDictionary())
             {
-                miDictionary = new MethodInfoDictionary { RepositoryType = GetType() };
+                miDictionary.Add(entry.Key, entry.Value);
             }
             // TryAdd keeps the first set recorded for a given getter-name combination.
             miDictionary.TryAdd(miSet.GetMethodsKey(), miSet);
