@@ -25,10 +25,9 @@ namespace MiveNo.Data.Access.Base.Repositories
             Action<MethodInfo, object[], Exception> actException = null)
             where TInheritor : AbstractDispatchProxy<T>
         {
-            var proxy_ = (AbstractDispatchProxy<T>)proxy;
             // A null target is rejected here, so Invoke can always call into Decorated.
-            proxy_.Decorated = decorated ??
-                               throw new ArgumentNullException(nameof(decorated));
+            proxy.Decorated = decorated ??
+                              throw new ArgumentNullException(nameof(decorated));
             proxy.ActBefore = actBefore;
             proxy.ActAfter = actAfter;
             proxy.ActException = actException;
