@@ -45,14 +45,10 @@ public class Neo4jRelationBuilder
     public static async Task<RelationInfo> Generate(Assembly assembly, IDatabaseClient dbClient)
     {
         List<Neo4jData> result = (await dbClient.DirectQuery
-            .Match(new string[1]
-            {
-                "(n)-[r]->(m)"
-            })
+            .Match("(n)-[r]->(m)")
             .With("{FromLabels: labels(n), ToLabels: labels(m), RelationType: type(r)} AS result")
             .ReturnDistinct(result => result.As<Neo4jData>())
             .ResultsAsync)
-            .Select(x => x)
             .ToList();
 
         return Generate(assembly, result);
