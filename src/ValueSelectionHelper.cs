@@ -69,8 +69,7 @@ namespace MiveNo.Data.Access
             var firstConvertedValue = (TResult)converter.ConvertFromString(firstValue == null ? null : firstValue.Id);
 
             // The fallback is always a single-element list holding the first option.
-            var finalValue = new List<TResult> { firstConvertedValue };
-            return finalValue;
+            return new List<TResult> { firstConvertedValue };
         }
 
         public static T GetDefaultPrimitiveParameter<T>(this IEnumerable<T> collection, T userValue)

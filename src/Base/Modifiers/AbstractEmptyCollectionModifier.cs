@@ -36,9 +36,7 @@ public abstract class AbstractEmptyCollectionModifier<T, TConfiguration> :
         if (!result.Any())
         {
             // The result is empty here, so the new list holds the default option only.
-            var defaultCollection = result.Prepend(GetDefaultOption()).ToList();
-
-            return defaultCollection;
+            return result.Prepend(GetDefaultOption()).ToList();
         }
 
         return result;
