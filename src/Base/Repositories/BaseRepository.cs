@@ -211,12 +211,11 @@ namespace MiveNo.Data.Access.Base.Repositories
             // only one result is stored.
             options = (await base.GetResultsAsync(proxyConfiguration, applyFiltering)).ToList();
 
-            // The semaphore is static, so it is shared by every closed generic type of this class
-            // rather than by all repositories.
-            var semaphore = CacheSemaphore;
+            // The semaphore is static, so it is shared by the repositories of one closed generic
+            // type of this class, not by all repositories.
             try
             {
-                await semaphore.WaitAsync();
+                await CacheSemaphore.WaitAsync();
 
                 // Re-checks under the lock in case another caller stored a matching entry
                 // meanwhile.
@@ -229,7 +228,7 @@ namespace MiveNo.Data.Access.Base.Repositories
             }
             finally
             {
-                semaphore.Release();
+                CacheSemaphore.Release();
             }
 
             return options;
