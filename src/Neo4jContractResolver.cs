@@ -1,6 +1,5 @@
 using System.Reflection;
 using JsonApiSerializer.ContractResolvers;
-using MiveNo.Data.Access;
 using Newtonsoft.Json.Serialization;
 
 namespace MiveNo.Data.Access;
