@@ -34,7 +34,7 @@ namespace MiveNo.Data.Access
             var converter = TypeDescriptor.GetConverter(typeof(TResult));
             var firstValue = list.FirstOrDefault();
 
-            return (TResult)converter.ConvertFromString(firstValue == null ? null : firstValue.Id);
+            return (TResult)converter.ConvertFromString(firstValue?.Id);
         }
 
         public static IEnumerable<TResult> GetDefaultParameterByIdFromEnumerable<T, TResult>(this IEnumerable<T> collection, IEnumerable<TResult> userValue) where T : IIdentifiable
@@ -53,7 +53,7 @@ namespace MiveNo.Data.Access
                 // One valid id is enough to keep the whole user list, including any invalid
                 // entries it also holds.
                 var correctValuesExist =
-                    valueList.Select(value => value == null ? null : value.ToString())
+                    valueList.Select(value => value?.ToString())
                     .Where(id => !string.IsNullOrWhiteSpace(id))
                     .Any(id => list.Any(x => x.Id == id));
 
@@ -66,7 +66,7 @@ namespace MiveNo.Data.Access
             var converter = TypeDescriptor.GetConverter(typeof(TResult));
             var firstValue = list.FirstOrDefault();
 
-            var firstConvertedValue = (TResult)converter.ConvertFromString(firstValue == null ? null : firstValue.Id);
+            var firstConvertedValue = (TResult)converter.ConvertFromString(firstValue?.Id);
 
             // The fallback is always a single-element list holding the first option.
             return new List<TResult> { firstConvertedValue };
